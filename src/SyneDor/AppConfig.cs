@@ -72,10 +72,12 @@ public static class AppInfo
 {
     public const string Version = "v1.0.1"; // bump ทุกครั้งที่ ship
     public const string ServiceName = "SyneDor";
+    public const string ExeName = "SyneDor";
     public const string ServiceDisplay = "SELRABEX YAM Monitoring Agent";
     public const string RepoCode = "selrabex-yam-windows"; // hub repo code สำหรับ auto-update
     public const string HubBaseUrl = "https://releases.example";
     public const string DefaultBackend = "https://metrics.example";
+    public static string CheckUpdateUrl => (Environment.GetEnvironmentVariable("SYNEDOR_HUB_URL") ?? HubBaseUrl).TrimEnd('/') + "/api/clients/check-update"; // SYNEDOR_HUB_URL = hub ในเครื่อง (ทดสอบ)
     public static string InstallDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), ServiceName);
     public static string InstalledExe => Path.Combine(InstallDir, "SyneDor.exe");
 }

@@ -31,3 +31,10 @@ public record IngestPayload(
     [property: JsonPropertyName("postgres")]       List<PgDto> Postgres,
     [property: JsonPropertyName("services")]       List<SvcDto> Services,
     [property: JsonPropertyName("docker")]         List<DockerDto> Docker);
+public record DiskDto(
+    [property: JsonPropertyName("name")]     string Name,
+    [property: JsonPropertyName("total_gb")] double TotalGb,
+    [property: JsonPropertyName("used_gb")]  double UsedGb);
+public record ProcDto(
+    [property: JsonPropertyName("name")]   string Name,
+    [property: JsonPropertyName("ram_mb")] double RamMb);

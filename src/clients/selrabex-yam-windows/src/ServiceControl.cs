@@ -16,7 +16,7 @@ public static class ServiceControl
         catch { return false; }
     }
 
-    static (int code, string output) Sc(string args)
+    internal static (int code, string output) Sc(string args)
     {
         var psi = new ProcessStartInfo("sc.exe", args)
         {
@@ -55,7 +55,7 @@ public static class ServiceControl
             if (IsInstalled()) Sc($"stop {AppInfo.ServiceName}");
             if (IsInstalled()) Sc($"delete {AppInfo.ServiceName}");
 
-            var (code, output) = Sc($"create {AppInfo.ServiceName} binPath= \"\\\"{AppInfo.InstalledExe}\\\" --service\" start= auto DisplayName= \"{AppInfo.DisplayName}\"");
+            var (code, output) = Sc($"create {AppInfo.ServiceName} binPath= \"\\\"{AppInfo.InstalledExe}\\\" --service\" start= auto DisplayName= \"{AppInfo.ServiceDisplay}\"");
             if (code != 0) return "สร้าง service ไม่สำเร็จ: " + output;
             Sc($"description {AppInfo.ServiceName} \"เก็บ metrics (CPU/RAM/disk/postgres/service/docker) ส่งเข้า SELRABEX YAM\"");
             Sc($"failure {AppInfo.ServiceName} reset= 60 actions= restart/5000/restart/5000/restart/5000");

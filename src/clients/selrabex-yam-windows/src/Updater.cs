@@ -24,7 +24,7 @@ public class Updater
     {
         try
         {
-            var ver = System.Text.Json.JsonSerializer.Serialize(new { hardware = AppInfo.CollectionHardware, machine_id = cfg.MachineId, version = AppInfo.Version });
+            var ver = System.Text.Json.JsonSerializer.Serialize(new { hardware = AppInfo.RepoCode, machine_id = cfg.MachineId, version = AppInfo.Version });
             using var content = new StringContent(ver, System.Text.Encoding.UTF8, "application/json");
             using var resp = await _http.PostAsync(AppInfo.CheckUpdateUrl, content, ct);
             if (!resp.IsSuccessStatusCode) { Log.Write($"[update] check HTTP {(int)resp.StatusCode}"); return; }
@@ -35,7 +35,7 @@ public class Updater
             var tmp = Path.Combine(Path.GetTempPath(), "SyneDorUpd", data.LatestVersion ?? "new");
             Directory.CreateDirectory(tmp);
             var zip = Path.Combine(tmp, "package.zip");
-            await using (var s = await _http.GetStreamAsync(data.DownloadUrl, ct)) { await using var fs = File.Create(zip); await s.CopyToAsync(fs, ct); }
+            using (var s = await _http.GetStreamAsync(data.DownloadUrl, ct)) { using var fs = File.Create(zip); await s.CopyToAsync(fs, ct); }
 
             if (!string.IsNullOrEmpty(data.Sha256))
             {
