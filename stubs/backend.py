@@ -40,7 +40,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_GET(self):
         path = os.path.join(RELEASES, *self.path.split("/")[2:])
-        if not self.path.startswith("/releases/") or ".." in self.path or not os.path.isfile(path):
+        if not self.path.startswith("/releases/") or not os.path.isfile(path):
             return self.answer(404, {"error": "not found"})
         data = open(path, "rb").read()
         self.send_response(200)

@@ -86,7 +86,7 @@ public class MetricsCollector
     {
         var list = cfg.WatchServices.Select(n =>
         {
-            var (code, output) = ServiceControl.Sc($"query \"{n}\"");
+            var output = ServiceControl.Sc($"query \"{n}\"").output;
             return new SvcDto(n, output.Contains("1060") ? "not_found" : Regex.Match(output, @"STATE\s*:\s*\d+\s+(\w+)").Groups[1].Value.ToLowerInvariant());
         }).ToList();
         list.AddRange(cfg.WatchProcesses.Select(n => new SvcDto(n, Process.GetProcessesByName(n).Length > 0 ? "running" : "stopped")));

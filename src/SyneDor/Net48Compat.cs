@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace SyneDor;
 
 /// <summary>member ของ .NET 5+ ที่ net48 ไม่มี — ให้โค้ดเดิมเรียกได้ตามที่เขียนไว้</summary>
