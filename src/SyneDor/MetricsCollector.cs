@@ -27,7 +27,8 @@ public class MetricsCollector
         var (total, used) = Ram();
         var disks = DriveInfo.GetDrives().Where(d => d.IsReady && d.DriveType == DriveType.Fixed)
             .Select(d => new DiskDto(d.Name, Math.Round(d.TotalSize / 1073741824.0, 1), Math.Round((d.TotalSize - d.TotalFreeSpace) / 1073741824.0, 1))).ToList();
-        var top = Process.GetProcesses().Select(p => new ProcDto(p.ProcessName, Mb(p.WorkingSet64))).OrderByDescending(p => p.RamMb).Take(5).ToList();
+        var top = Process.GetProcesses().Select(p => { try { return new ProcDto(p.ProcessName, Mb(p.WorkingSet64)); } catch (InvalidOperationException) { return null; } }) // จบไประหว่างอ่าน (Mono อ่าน /proc ทีหลัง)
+            .OfType<ProcDto>().OrderByDescending(p => p.RamMb).Take(5).ToList();
         // network: Mbps ตั้งแต่ Collect ครั้งก่อน (ครั้งแรก = null)
         long rx = 0, tx = 0;
         foreach (var n in NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback))
@@ -74,7 +75,7 @@ public class MetricsCollector
                 conn.Open();
                 using var cmd = new NpgsqlCommand("select count(*) from pg_stat_activity", conn);
                 var n = Convert.ToInt32(cmd.ExecuteScalar());
-                list.Add(new PgDto(p.Name, n, p == primary ? Mb(Process.GetProcessesByName("postgres").Sum(x => x.WorkingSet64)) : null));
+                list.Add(new PgDto(p.Name, n, p == primary ? Mb(Process.GetProcessesByName("postgres").Sum(x => { try { return x.WorkingSet64; } catch (InvalidOperationException) { return 0; } })) : null));
             }
             catch (Exception ex) { Log.Write("[pg] " + p.Name + ": " + Log.Flat(ex)); }
         }
@@ -118,8 +119,8 @@ public class MetricsCollector
     private static string Run(string exe, string args)
     {
         using var p = Process.Start(new ProcessStartInfo(exe, args) { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true })!;
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit(15_000);
-        return output;
+        var output = p.StandardOutput.ReadToEndAsync(); // อ่านระหว่างรอ — ให้ timeout 15 วิ มีผลจริง
+        if (!p.WaitForExit(15_000)) { p.Kill(); return ""; }
+        return output.Result;
     }
 }

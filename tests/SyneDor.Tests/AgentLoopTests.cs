@@ -56,6 +56,25 @@ public class AgentLoopTests
     }
 
     [Fact]
+    public void Docker_that_stalls_times_out_and_its_containers_are_still_listed()
+    {
+        var docker = Path.Combine(Test.NewWorkDir(), "docker"); // Mono หา exe ใน cwd ก่อน PATH
+        File.WriteAllText(docker, "#!/bin/sh\n[ \"$1\" = stats ] && exec sleep 60\nexec docker \"$@\"\n"); // daemon ไม่ตอบ stats
+        Process.Start("chmod", "+x " + docker)!.WaitForExit();
+        var collect = Task.Run(() => new MetricsCollector().Collect(new AppConfig { DockerEnabled = true }));
+        Assert.True(collect.Wait(30_000), "รอบเก็บค้างเพราะ docker stats");
+        Assert.Equal(new[] { ("web", (double?)null), ("redis", null), ("backup", null) }, collect.Result.Docker.Select(d => (d.Name, d.CpuPct)));
+    }
+
+    [Fact]
+    public void Processes_that_end_during_a_round_do_not_break_it()
+    {
+        using var churn = Process.Start("sh", "-c \"while :; do /bin/true; done\"")!; // process สั้นๆ เกิด-จบตลอด
+        try { var collector = new MetricsCollector(); for (var i = 0; i < 10; i++) Assert.NotEmpty(collector.Collect(new AppConfig { DockerEnabled = false }).Host.TopProcesses); }
+        finally { churn.Kill(); }
+    }
+
+    [Fact]
     public async Task Send_with_error_status_fails_and_logs_it()
     {
         using var backend = new TestServer(_ => TestServer.Json(503, "down"));

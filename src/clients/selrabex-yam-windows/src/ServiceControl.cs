@@ -47,13 +47,14 @@ public static class ServiceControl
         if (!IsElevated()) return "ต้องรันแบบ Administrator (คลิกขวา → Run as administrator)";
         try
         {
+            if (IsInstalled()) Sc($"stop {AppInfo.ServiceName}");
+            if (IsInstalled()) Sc($"delete {AppInfo.ServiceName}");
+            for (var i = 0; i < 30 && IsInstalled(); i++) Thread.Sleep(1000); // stop ไม่รอ, delete แค่ mark — รอจน service หายจริง (exe เลิกถูกล็อก)
+
             Directory.CreateDirectory(AppInfo.InstallDir);
             var self = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, AppInfo.ExeName + ".exe");
             if (!string.Equals(Path.GetFullPath(self), Path.GetFullPath(AppInfo.InstalledExe), StringComparison.OrdinalIgnoreCase))
                 File.Copy(self, AppInfo.InstalledExe, overwrite: true);
-
-            if (IsInstalled()) Sc($"stop {AppInfo.ServiceName}");
-            if (IsInstalled()) Sc($"delete {AppInfo.ServiceName}");
 
             var (code, output) = Sc($"create {AppInfo.ServiceName} binPath= \"\\\"{AppInfo.InstalledExe}\\\" --service\" start= auto DisplayName= \"{AppInfo.ServiceDisplay}\"");
             if (code != 0) return "สร้าง service ไม่สำเร็จ: " + output;
