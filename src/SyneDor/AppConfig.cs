@@ -19,7 +19,7 @@ public class PgInstance
         ";Timeout=8;Command Timeout=15;SSL Mode=Prefer;Trust Server Certificate=true";
 }
 
-/// <summary>ค่าตั้งค่า agent — เก็บที่ %ProgramData%\PssYamAgent\config.json</summary>
+/// <summary>ค่าตั้งค่า agent — เก็บที่ %ProgramData%\SyneDor\config.json</summary>
 public class AppConfig
 {
     public string BackendUrl { get; set; } = AppInfo.DefaultBackend;

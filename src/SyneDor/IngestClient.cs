@@ -18,7 +18,7 @@ public class IngestClient
             var url = cfg.BackendUrl.TrimEnd('/') + "/api/metrics/ingest";
             using var req = new HttpRequestMessage(HttpMethod.Post, url);
             req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", cfg.AgentToken);
-            req.Content = JsonContent.Create(payload, options: J);
+            req.Content = JsonContent.Create(payload, options: JsonOpts);
             using var res = await _http.SendAsync(req, ct);
             if (!res.IsSuccessStatusCode)
             {
@@ -31,7 +31,7 @@ public class IngestClient
         catch (Exception ex) { Log.Write("[ingest] " + Log.Flat(ex)); return false; }
     }
 
-    private static readonly JsonSerializerOptions J = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
+    private static readonly JsonSerializerOptions JsonOpts = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
     private class DiscoverResp { [JsonPropertyName("discovered")] public int Discovered { get; set; } [JsonPropertyName("added")] public int Added { get; set; } }
 

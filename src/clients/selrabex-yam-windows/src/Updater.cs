@@ -24,8 +24,8 @@ public class Updater
     {
         try
         {
-            var ver = System.Text.Json.JsonSerializer.Serialize(new { hardware = AppInfo.RepoCode, machine_id = cfg.MachineId, version = AppInfo.Version });
-            using var content = new StringContent(ver, System.Text.Encoding.UTF8, "application/json");
+            var body = System.Text.Json.JsonSerializer.Serialize(new { hardware = AppInfo.RepoCode, machine_id = cfg.MachineId, version = AppInfo.Version });
+            using var content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
             using var resp = await _http.PostAsync(AppInfo.CheckUpdateUrl, content, ct);
             if (!resp.IsSuccessStatusCode) { Log.Write($"[update] check HTTP {(int)resp.StatusCode}"); return; }
             var data = await resp.Content.ReadFromJsonAsync<CheckResp>(ct);
