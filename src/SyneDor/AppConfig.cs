@@ -79,5 +79,5 @@ public static class AppInfo
     public const string DefaultBackend = "https://metrics.example";
     public static string CheckUpdateUrl => (Environment.GetEnvironmentVariable("SYNEDOR_HUB_URL") ?? HubBaseUrl).TrimEnd('/') + "/api/clients/check-update"; // SYNEDOR_HUB_URL = hub ในเครื่อง (ทดสอบ)
     public static string InstallDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), ServiceName);
-    public static string InstalledExe => Path.Combine(InstallDir, "SyneDor.exe");
+    public static string InstalledExe => Path.Combine(InstallDir, ExeName + ".exe");
 }

@@ -28,7 +28,7 @@ static class Program
     static int RunService(string[] args)
     {
         var b = Host.CreateApplicationBuilder(args);
-        b.Services.AddWindowsService(o => o.ServiceName = "SyneDor");
+        b.Services.AddWindowsService(o => o.ServiceName = AppInfo.ServiceName);
         b.Services.AddHostedService<AgentWorker>();
         b.Build().Run();
         return 0;
